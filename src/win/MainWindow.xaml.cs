@@ -750,14 +750,14 @@ public partial class MainWindow : Window
         await RefreshAll();
     }
 
-    private void Buy_Click(object sender, RoutedEventArgs e) => App.OpenUrl("https://www.product.example/pricing/");
-    private void Manage_Click(object sender, RoutedEventArgs e) => App.OpenUrl("https://pay.vendor.example/manage");
+    private void Buy_Click(object sender, RoutedEventArgs e) => App.OpenUrl(App.BuyUrl);
+    private void Manage_Click(object sender, RoutedEventArgs e) => App.OpenUrl(App.ManageUrl);
     private void GoAgents_Click(object sender, RoutedEventArgs e) => Go("agents");
     private void GoLicence_Click(object sender, RoutedEventArgs e) => Go("licence");
     private async void Refresh_Click(object sender, RoutedEventArgs e) => await RefreshAll();
     private void CopyExe_Click(object sender, RoutedEventArgs e) => Clipboard.SetText(Server.ExePath);
-    private void HowItWorks_Click(object sender, RoutedEventArgs e) => App.OpenUrl("https://www.product.example/how-it-works/");
-    private void Email_Click(object sender, RoutedEventArgs e) => App.OpenUrl("mailto:contact@product.example?subject=Mirezo%20" + App.Version);
+    private void HowItWorks_Click(object sender, RoutedEventArgs e) => App.OpenUrl(App.HelpUrl);
+    private void Email_Click(object sender, RoutedEventArgs e) => App.OpenUrl("mailto:" + App.Support + "?subject=Mirezo%20" + App.Version);
     private void OpenFolder_Click(object sender, RoutedEventArgs e) => App.OpenFolder(Server.Folder);
     private void DownloadUpdate_Click(object sender, RoutedEventArgs e) => App.Me.AskToUpdate();
 
