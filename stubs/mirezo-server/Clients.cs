@@ -47,7 +47,7 @@ public static class Clients
         var app = Find(id);
         Directory.CreateDirectory(Path.GetDirectoryName(app.File)!);
         if (app.Toml)
-            File.WriteAllText(app.File, WithoutEntry(app).TrimEnd() + Environment.NewLine + Environment.NewLine + Manual(app) + Environment.NewLine);
+            File.WriteAllText(app.File, (WithoutEntry(app).TrimEnd() + Environment.NewLine + Environment.NewLine).TrimStart() + Manual(app) + Environment.NewLine);
         else
         {
             var root = ReadJson(app) ?? new JsonObject();
