@@ -47,13 +47,14 @@ public static class History
         if (Entries().LastOrDefault(e => Same(e, file)) is not { } edit || S(edit, "kind") != "edit") return new JsonObject();
         var (before, after) = (Lines(Backup(edit, "before")), Lines(Backup(edit, "after")));
         var (added, removed) = Diff(before, after);
-        var now = Counts(Lines(Read(file)));
+        var text = Read(file);
+        var now = Counts(Lines(text));
         var had = Counts(after);
         var lost = added.Count(i => now.GetValueOrDefault(after[i]) < had[after[i]])
                  + removed.Count(i => now.GetValueOrDefault(before[i]) > had.GetValueOrDefault(before[i]));
         if (lost == 0) return new JsonObject();
         Append("simpl-save", file, $"SIMPL saved over \"{S(edit, "summary")}\": {lost} of its {added.Count + removed.Count} steps are gone.",
-            S(edit, "id"), Backup(edit, "after"), Read(file));
+            S(edit, "id"), Backup(edit, "after"), text);
         return new JsonObject { ["lost"] = new JsonObject { ["id"] = S(edit, "id"), ["summary"] = S(edit, "summary") } };
     }
 
