@@ -242,8 +242,8 @@ public partial class MainWindow : Window
                 Margin = new Thickness(8, 0, 0, 0),
                 ToolTip = "Every AI change to this program, with Roll back",
             };
-            var hfile = p.File;
-            history.Click += (_, _) => ShowHistoryFor(hfile);
+            var file = p.File;
+            history.Click += (_, _) => ShowHistoryFor(file);
             DockPanel.SetDock(history, Dock.Right);
             row.Children.Add(history);
         }
@@ -409,8 +409,7 @@ public partial class MainWindow : Window
         var head = new DockPanel();
         if (isCurrent)
         {
-            var tag = new TextBlock { Text = "Current", Style = (Style)FindResource("MutedText"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
-            head.Children.Add(tag);
+            head.Children.Add(new TextBlock { Text = "Current", Style = (Style)FindResource("MutedText"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) });
         }
         else
         {

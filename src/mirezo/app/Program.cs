@@ -156,9 +156,8 @@ public partial class App : System.Windows.Application
             bool hasSimpl = s["simpl"] != null && s["symbolLibrary"] != null;
             string state = !hasSimpl ? "red" : licensed ? "green" : "amber";
             _tray.Icon = IconFrom(state == "green" ? "tray-green.ico" : state == "amber" ? "tray-amber.ico" : "tray-red.ico");
-            string tip = !hasSimpl ? "Mirezo: SIMPL Windows not found" :
-                         licensed ? "Mirezo: ready" : "Mirezo: reading only (no licence key)";
-            _baseTip = tip;
+            _baseTip = !hasSimpl ? "Mirezo: SIMPL Windows not found" :
+                       licensed ? "Mirezo: ready" : "Mirezo: reading only (no licence key)";
             WatchPrograms();
         }
         catch (Exception e)
